@@ -61,7 +61,7 @@ namespace SearchFExtendedIndexLibrary
             {
                 FileInfo cacheInfo = new FileInfo(cacheFile);
                 // A matching size and UTC write time count as unchanged; this relies on the write
-                // time copied at line 477.
+                // time copied onto the cache below.
                 doUpdate = (networkInfo.Length != cacheInfo.Length) ||
                            (networkInfo.LastWriteTimeUtc != cacheInfo.LastWriteTimeUtc);
             }
